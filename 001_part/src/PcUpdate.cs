@@ -156,7 +156,7 @@ internal static class PcUpdate {
     Process.Start(new ProcessStartInfo { FileName = "cmd.exe", Arguments = "/c \"" + cmd + "\"", CreateNoWindow = true, UseShellExecute = false });
   }
 
-  private static string JsonString(string block, string key) {
+  internal static string JsonString(string block, string key) {
     // The key is inserted into the pattern unescaped. Values containing a quote do not match.
     System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(block, "\"" + key + "\"\\s*:\\s*\"([^\"]+)\"");
     return m.Success ? m.Groups[1].Value : "";
