@@ -5,16 +5,19 @@ using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 
 /// <summary>
 /// The start of PcAgent.exe: consent, then the phone agent and the window, which hides to the tray and
-/// shows the agent's state.
+/// shows the agent's state; the start at sign-in, uninstall and the automatic updates.
 /// </summary>
 internal static class App {
 	internal const string LegalUrl = "https://phone-remote.example/privacy/";
 	// The local port of the phone agent (node.exe agent.mjs in the install folder).
 	internal const int AgentPort = 47810;
-	internal static string InstallDir;
+	internal static readonly string InstallDir = Path.GetDirectoryName(typeof(App).Assembly.Location);
+	// The Run value that PcUpdate.Uninstall deletes.
+	private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 	private static Process _agent;
 	private static int _polling;
 	private static MainForm _window;
@@ -27,7 +30,6 @@ internal static class App {
 
 	[STAThread]
 	private static void Main(string[] args) {
-		InstallDir = Path.GetDirectoryName(typeof(App).Assembly.Location);
 		PcUpdate.ConfirmApplied(InstallDir);
 		Application.EnableVisualStyles();
 		if (!EnsureConsent()) return;
@@ -41,6 +43,10 @@ internal static class App {
 		poll.Tick += delegate { PollStatus(_window); };
 		poll.Start();
 		PollStatus(_window);
+		var updates = new System.Windows.Forms.Timer { Interval = PcUpdate.PollMinutes * 60000 };
+		updates.Tick += delegate { CheckForUpdates(); };
+		updates.Start();
+		CheckForUpdates();
 		if (!hidden) _window.Show();
 		Application.Run();
 		StopAgent();
@@ -66,6 +72,19 @@ internal static class App {
 			e.Cancel = true;
 			window.Hide();
 		};
+		using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey))
+			window.StartupBox.Checked = run != null && run.GetValue("PcAgent") != null;
+		window.StartupBox.CheckedChanged += delegate {
+			using (RegistryKey run = Registry.CurrentUser.CreateSubKey(RunKey)) {
+				if (window.StartupBox.Checked) run.SetValue("PcAgent", "\"" + Path.Combine(InstallDir, "PcAgent.exe") + "\" /tray");
+				else run.DeleteValue("PcAgent", false);
+			}
+		};
+		window.UninstallClicked += delegate {
+			StopAgent();
+			PcUpdate.Uninstall(InstallDir);
+			Application.Exit();
+		};
 		return window;
 	}
 
@@ -73,6 +92,13 @@ internal static class App {
 		window.Show();
 		window.WindowState = FormWindowState.Normal;
 		window.Activate();
+	}
+
+	/// <summary>The status goes to the tray icon's tooltip; an applied update ends the agent and this program.</summary>
+	private static void CheckForUpdates() {
+		PcUpdate.CheckInBackground(InstallDir,
+			text => _window.BeginInvoke((Action)delegate { _tray.Text = text.Length > 63 ? text.Substring(0, 63) : text; }),
+			() => _window.BeginInvoke((Action)delegate { StopAgent(); Application.Exit(); }));
 	}
 
 	public static void OpenLegal() { Open(LegalUrl); }
