@@ -111,12 +111,13 @@ internal static class PcUpdate {
     try { File.Delete(confirmMark); } catch { }
     string backupDir = Path.Combine(installDir, BackupDirName);
     // If the new build has not written a non-empty confirm mark by now, this copies the backup
-    // over the install folder, removes the backup and restarts the old agent in the tray. Single
-    // quotes are doubled because every path sits inside a PowerShell single-quoted literal.
+    // over the install folder and, only when every file was copied ($?), removes the backup and
+    // restarts the old agent in the tray. Single quotes are doubled because every path sits inside
+    // a PowerShell single-quoted literal.
     string restoreRun = "$c=Get-Content -LiteralPath '" + confirmMark.Replace("'", "''") + "' -ErrorAction SilentlyContinue;" +
       "if(-not $c){Copy-Item -Path '" + backupDir.Replace("'", "''") + "\\*' -Destination '" + installDir.Replace("'", "''") + "\\' -Force -ErrorAction SilentlyContinue;" +
-      "Remove-Item -LiteralPath '" + backupDir.Replace("'", "''") + "' -Recurse -Force -ErrorAction SilentlyContinue;" +
-      "Start-Process -FilePath '" + Path.Combine(installDir, "PcAgent.exe").Replace("'", "''") + "' -ArgumentList '/tray'}";
+      "if($?){Remove-Item -LiteralPath '" + backupDir.Replace("'", "''") + "' -Recurse -Force -ErrorAction SilentlyContinue;" +
+      "Start-Process -FilePath '" + Path.Combine(installDir, "PcAgent.exe").Replace("'", "''") + "' -ArgumentList '/tray'}}";
     string cmdPath = Path.Combine(Path.GetTempPath(), "pc-agent-apply.cmd");
     // Each ping waits about a second per echo, so -n 3 gives the calling process roughly two
     // seconds to exit and release its files before they are deleted and overwritten. ASCII is used
