@@ -76,18 +76,19 @@ internal sealed class MainForm : Form {
 				using (var fill = new SolidBrush(Color.FromArgb(33, 42, 44))) e.Graphics.FillPath(fill, path);
 				using (var edge = new Pen(Color.FromArgb(45, 255, 255, 255))) e.Graphics.DrawPath(edge, path);
 			}
-			TextRenderer.DrawText(e.Graphics, _pinCopied ? "COPIED" : "COPY", new Font("Segoe UI", 8F, FontStyle.Bold),
-				new Rectangle(0, 0, _copyChip.Width, _copyChip.Height),
-				_pinCopied ? Color.FromArgb(124, 228, 212) : Color.FromArgb(150, 165, 162),
-				TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+			using (var font = new Font("Segoe UI", 8F, FontStyle.Bold))
+				TextRenderer.DrawText(e.Graphics, _pinCopied ? "COPIED" : "COPY", font,
+					new Rectangle(0, 0, _copyChip.Width, _copyChip.Height),
+					_pinCopied ? Color.FromArgb(124, 228, 212) : Color.FromArgb(150, 165, 162),
+					TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 		};
 		_copyChip.Click += delegate {
 			// Strips the spacing and dashes so only PIN characters remain. The paired placeholder
 			// "—— —— —— ——" becomes an empty string and is refused below.
 			string pin = _pinLabel.Text.Replace(" ", "").Replace("—", "").Replace("–", "");
 			if (pin.Length != 6) return;
-			// A clipboard failure is swallowed and the chip still switches to COPIED.
-			try { Clipboard.SetText(pin); } catch { }
+			// A clipboard failure leaves the chip and the status as they were.
+			try { Clipboard.SetText(pin); } catch { return; }
 			_pinCopied = true;
 			_copyChip.Invalidate();
 			SetCardStatus("PIN copied — paste it on the phone", true);
@@ -114,9 +115,10 @@ internal sealed class MainForm : Form {
 			using (var fill = new SolidBrush(Color.FromArgb(23, 29, 31))) e.Graphics.FillPath(fill, path);
 			using (var edge = new Pen(Color.FromArgb(20, 255, 255, 255))) e.Graphics.DrawPath(edge, path);
 		}
-		TextRenderer.DrawText(e.Graphics, _netRow.Text, new Font("Consolas", 9.5F),
-			new Rectangle(14, 0, _netRow.Width - 20, _netRow.Height), Color.FromArgb(150, 165, 162),
-			TextFormatFlags.VerticalCenter);
+		using (var font = new Font("Consolas", 9.5F))
+			TextRenderer.DrawText(e.Graphics, _netRow.Text, font,
+				new Rectangle(14, 0, _netRow.Width - 20, _netRow.Height), Color.FromArgb(150, 165, 162),
+				TextFormatFlags.VerticalCenter);
 	};
 
 		StartupBox = new CheckBox { AutoSize = true, Text = "Start when I sign in to Windows",
@@ -171,10 +173,11 @@ internal sealed class MainForm : Form {
 		}
 		// 1 gives "Phone connected" and 3 gives "3 phones connected".
 		string text = up ? (_phones == 1 ? "Phone connected" : _phones + " phones connected") : "Waiting for a phone…";
-		TextRenderer.DrawText(e.Graphics, text, new Font("Segoe UI", 9.5F, FontStyle.Bold),
-			new Rectangle(x + 14, 0, _pill.Width - x - 18, _pill.Height),
-			up ? Color.FromArgb(124, 228, 212) : Color.FromArgb(150, 165, 162),
-			TextFormatFlags.VerticalCenter);
+		using (var font = new Font("Segoe UI", 9.5F, FontStyle.Bold))
+			TextRenderer.DrawText(e.Graphics, text, font,
+				new Rectangle(x + 14, 0, _pill.Width - x - 18, _pill.Height),
+				up ? Color.FromArgb(124, 228, 212) : Color.FromArgb(150, 165, 162),
+				TextFormatFlags.VerticalCenter);
 	}
 
 	private string _agentVersion = "";
@@ -186,9 +189,10 @@ internal sealed class MainForm : Form {
 			using (var edge = new Pen(Color.FromArgb(20, 255, 255, 255))) e.Graphics.DrawPath(edge, path);
 		}
 		// An empty version shows "agent" instead of a blank chip.
-		TextRenderer.DrawText(e.Graphics, _agentVersion.Length > 0 ? _agentVersion : "agent",
-			new Font("Consolas", 8.5F), new Rectangle(0, 0, _versionChip.Width, _versionChip.Height),
-			Color.FromArgb(150, 165, 162), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+		using (var font = new Font("Consolas", 8.5F))
+			TextRenderer.DrawText(e.Graphics, _agentVersion.Length > 0 ? _agentVersion : "agent",
+				font, new Rectangle(0, 0, _versionChip.Width, _versionChip.Height),
+				Color.FromArgb(150, 165, 162), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 	}
 
 	private void SetCardStatus(string text, bool accent) {

@@ -258,8 +258,11 @@ internal static class PcUpdate {
     si.FileName = "powershell.exe"; si.Arguments = "-NoProfile -Command Expand-Archive -LiteralPath '" + zip.Replace("'", "''") + "' -DestinationPath '" + dest.Replace("'", "''") + "' -Force";
     si.CreateNoWindow = true; si.UseShellExecute = false;
     Process p = Process.Start(si); if (p == null) throw new Exception("Could not unpack update");
-    // Bounded so a stalled Expand-Archive cannot hang the update.
-    p.WaitForExit(120000); if (p.ExitCode != 0) throw new Exception("Could not unpack update");
+    using (p) {
+      // Bounded so a stalled Expand-Archive cannot hang the update; a stalled one is ended.
+      if (!p.WaitForExit(120000)) { p.Kill(); throw new Exception("Could not unpack update"); }
+      if (p.ExitCode != 0) throw new Exception("Could not unpack update");
+    }
     // Drop anything that is not part of the known payload.
     foreach (string file in Directory.GetFiles(dest)) {
       string name = Path.GetFileName(file); bool keep = false;
