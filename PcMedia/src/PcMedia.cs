@@ -20,7 +20,6 @@ class PcMedia {
         string verb = args.Length > 0 ? args[0].ToLowerInvariant() : "get";
         // Art is only produced by "get art".
         bool wantArt = verb == "get" && args.Length > 1 && args[1].ToLowerInvariant() == "art";
-        if (verb == "get") verb = "get";
 
         var mgr = await GlobalSystemMediaTransportControlsSessionManager.RequestAsync();
         var session = Pick(mgr);
@@ -151,11 +150,9 @@ class PcMedia {
     }
 
     static string SessionJson(GlobalSystemMediaTransportControlsSession s, bool wantArt) {
-        string app = "", title = "", artist = "", status = "";
+        string app = "", title = "", artist = "";
         bool shuffle = false;
         var clock = ReadClock(s);
-        status = clock.Status;
-        double rate = clock.Rate;
         double pos, dur;
         Reported(clock, out pos, out dur);
 
@@ -177,8 +174,8 @@ class PcMedia {
 
         return "{\"ok\":true,\"app\":\"" + Escape(app) +
                "\",\"title\":\"" + Escape(title) + "\",\"artist\":\"" + Escape(artist) +
-               "\",\"status\":\"" + Escape(status) + "\",\"position\":" + Num(pos) +
-               ",\"duration\":" + Num(dur) + ",\"rate\":" + Num(rate) +
+               "\",\"status\":\"" + Escape(clock.Status) + "\",\"position\":" + Num(pos) +
+               ",\"duration\":" + Num(dur) + ",\"rate\":" + Num(clock.Rate) +
                ",\"shuffle\":" + (shuffle ? "true" : "false") +
                ",\"art\":\"" + (wantArt ? Escape(ArtB64(s)) : "") + "\"}";
     }
